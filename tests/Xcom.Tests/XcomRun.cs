@@ -8,8 +8,15 @@ namespace Xcom.Tests
 	// Starts the built Xcom as a user would, with HP49_STANDIN playing the calculator
 	static class XcomRun
 	{
+		// The tests' folders go when the test run ends
+		static readonly string root = Path.Combine(Path.GetTempPath(), "xcom-tests-" + Guid.NewGuid().ToString("N"));
+
+		static XcomRun() {
+			AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(root, true);
+		}
+
 		public static string NewFolder() {
-			string dir = Path.Combine(Path.GetTempPath(), "xcom-" + Guid.NewGuid().ToString("N"));
+			string dir = Path.Combine(root, Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
 			return dir;
 		}
