@@ -38,11 +38,13 @@ namespace Xcom
 			_bTemp = new byte[len];
 			int readed = 0;
 			while (readed < len) {
-				// Loops until the frame is full; a device that stops sending makes this loop
-				// forever, with 1000 ms per attempt.
+				// Loops until the frame is full; a read that times out (1000 ms) or fails ends a
+				// short frame, which the block check then drops.
 				int n = mEpReader.Read(_bTemp, readed, len - readed, 1000);
 				if (n > 0)
 					readed += n;
+				else
+					break;
 			}
 			return readed;
 		}
@@ -55,6 +57,8 @@ namespace Xcom
 				int n = mEpReader.Read(_bTemp, readed, len - readed, 1000);
 				if (n > 0)
 					readed += n;
+				else
+					break;
 			}
 			return readed;
 		}
@@ -126,9 +130,11 @@ namespace Xcom
 					//open connection to the device
 					mDev.Open();
 					//set configuration to one.
-					Debug.Assert(mDev.SetConfiguration(1) == 0);
+					int ret = mDev.SetConfiguration(1);
+					Debug.Assert(ret == 0);
 					//claim interface.
-					Debug.Assert(mDev.ClaimInterface(0) == 0);
+					ret = mDev.ClaimInterface(0);
+					Debug.Assert(ret == 0);
 					//open the endpoint reader and writer
 					mEpReader = mDev.OpenBulkEndpointReader(ReadEndpoints.Ep01);
 					mEpWriter = mDev.OpenBulkEndpointWriter(WriteEndpoints.Ep03);

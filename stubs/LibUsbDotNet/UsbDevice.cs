@@ -1,5 +1,6 @@
 // Stand-in for a LibUsbDotNet device: the HP49G+ is played by a shell command (HP49_STANDIN)
 // whose stdout is what the calculator sends and whose stdin is what it is sent.
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using LibUsbDotNet.Usb.Main;
@@ -22,6 +23,8 @@ namespace LibUsbDotNet.Usb
 	{
 		readonly string command;
 		Process process = null;
+		int configuration = 0;
+		bool claimed = false;
 
 		public UsbDeviceInfo Info = new UsbDeviceInfo();
 
@@ -41,22 +44,33 @@ namespace LibUsbDotNet.Usb
 		}
 
 		public int SetConfiguration(int config) {
+			configuration = config;
 			return 0;
 		}
 
+		// As on a real device, the interface exists only once a configuration is set
 		public int ClaimInterface(int iface) {
+			if (configuration == 0)
+				return -1;
+			claimed = true;
 			return 0;
 		}
 
 		public int ReleaseInterface(int iface) {
+			claimed = false;
 			return 0;
 		}
 
+		// Bulk endpoints work only on a claimed interface
 		public UsbEndpointReader OpenBulkEndpointReader(ReadEndpoints ep) {
+			if (!claimed)
+				throw new InvalidOperationException("interface 0 is not claimed");
 			return new UsbEndpointReader(process.StandardOutput.BaseStream);
 		}
 
 		public UsbEndpointWriter OpenBulkEndpointWriter(WriteEndpoints ep) {
+			if (!claimed)
+				throw new InvalidOperationException("interface 0 is not claimed");
 			return new UsbEndpointWriter(process.StandardInput.BaseStream);
 		}
 
