@@ -6,17 +6,15 @@ namespace Xcom
 	public class XModem
 	{
 		
-	    const byte SOH = (byte) 0x01;
-	    const byte STX = (byte) 0x02;
-	    const byte EOT = (byte) 0x04;
-	    const byte ACK = (byte) 0x06;
-	    const byte NAK = (byte) 0x15;
-	    const byte CAN = (byte) 0x18;
-	    const byte HPNAK = (byte) 0x21;
-	    const byte HPCAN = (byte) 0x24;
-	    const byte CTRLZ = (byte) 0x1A;
-		
-		const byte XM_NAK	= 0x15;
+	    const byte SOH = 0x01;
+	    const byte STX = 0x02;
+	    const byte EOT = 0x04;
+	    const byte ACK = 0x06;
+	    const byte NAK = 0x15;
+	    const byte CAN = 0x18;
+	    const byte HPNAK = 0x21;
+	    const byte HPCAN = 0x24;
+	    const byte CTRLZ = 0x1A;
 	    
 	
 		const ushort MAXRETRANS = 25;
@@ -58,7 +56,7 @@ namespace Xcom
 					// resend.
 					if (c == 0) {
 	                	Console.Out.WriteLine ("Sending NAK...");
-	                	writeByte(XM_NAK);
+	                	writeByte(NAK);
 						flushinput();
 	            	}
 	            } catch(Exception) {
@@ -191,13 +189,12 @@ namespace Xcom
 
 		private int startTrans(byte[] src, int srcsz) {
 			Console.WriteLine("Starting transfer " + src.Length + " bytes");
-			int content = src.Length;
-			int startpos = content;
+			int startpos = src.Length;
 		    for(;;) {
 		        // 128-byte blocks are used while more than 1024 bytes remain unsent, then
 		        // 1024-byte blocks; e.g. 1300 bytes go as 128,128,128 and then one 1024 block
 		        // holding the last 916.
-		        if ((startpos) > 1024) {
+		        if (startpos > 1024) {
 		            bufsz = 128;
 		            xbuff[0] = SOH;
 		        } else {
@@ -232,7 +229,7 @@ namespace Xcom
 					} else {
 		                byte ccks = 0;
 		                for (i = 3; i < bufsz+3; ++i) {
-		                    ccks += (byte)xbuff[i];
+		                    ccks += xbuff[i];
 		                }
 		                xbuff[bufsz+3] = ccks;
 		            }
