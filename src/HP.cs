@@ -103,8 +103,7 @@ namespace Xcom
 			return rbt;
 		}
 		
-		ulong readNibbles(ulong n, int c_sz) {
-			int c_nib = c_sz;
+		ulong readNibbles(ulong n, int c_nib) {
 			byte rb;
 			if (c_nib > 16) {
 				Console.WriteLine("Maximum Nibbles Allowed to Read is 16!");
@@ -124,8 +123,7 @@ namespace Xcom
 		public ulong getSize() {
 			second_nib = false;
 			count = 10;
-			ulong size = 0;
-			size = readNibbles(size, 5);
+			ulong size = readNibbles(0, 5);
 			// The 5-nibble field counts itself, so 5 nibbles are removed and the rest halved into
 			// bytes; a field below 5 wraps the ulong.
 			size = ((size - 5) / 2);

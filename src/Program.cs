@@ -46,9 +46,8 @@ namespace Xcom
 				if (!hp.checkHeader()) {
 					Console.WriteLine("UNKNOWN TYPE/HEADER (only strObj)!!!!");
 				}
-				byte[] retb = null;
 				//Adjust buffer
-				retb = hp.getAdjBuffer();
+				byte[] retb = hp.getAdjBuffer();
 				//Save file
 				fs.Write(retb, 0, retb.Length);
 				fs.Close();

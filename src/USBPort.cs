@@ -67,14 +67,13 @@ namespace Xcom
 			byte [] readbuf = new byte[1];
 			// The count read is ignored; on a timeout the zero-filled buffer gives back 0, which
 			// callers treat as no data.
-			int n = mEpReader.Read(readbuf, 0, 1, 2000);
+			mEpReader.Read(readbuf, 0, 1, 2000);
 			return readbuf[0];		
 		}
 		
 		
 		public void Write(byte[] buf, int of, int size) {
-			int bytesWritten=0;
-			bytesWritten = mEpWriter.Write(buf, of, size, 1000);
+			mEpWriter.Write(buf, of, size, 1000);
 		}
 		
 		public void Flush() {
