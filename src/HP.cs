@@ -26,13 +26,13 @@ namespace Xcom
 				if (buffer[i] != chk_hdr[i])
 					return false;
 			}
-			byte[] hp49_arch = new byte[2];
+			byte[] prologue = new byte[2];
 			// The prologue is stored low byte first, so bytes 9 and 8 are swapped to make a
 			// big-endian pair.
-			hp49_arch[0] = buffer[9];
-			hp49_arch[1] = buffer[8];
+			prologue[0] = buffer[9];
+			prologue[1] = buffer[8];
 			// Any prologue not listed here makes the header invalid.
-			switch (byteArrayToInt(hp49_arch, 0)) {
+			switch (byteArrayToInt(prologue, 0)) {
 				case 0x29E8:
 					break;
 				case 0x2B62:
